@@ -112,15 +112,15 @@ namespace KnucklesLoader
 
             try
             {
-                GameObject gameObject = BodyCatalog.FindBodyPrefab(characterName);
+                GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(characterName);
 
-                if (!gameObject)
+                if (!bodyPrefab)
                 {
                     InstanceLogger.LogWarning($"""Failed to add "{skinName}" skin because "{characterName}" doesn't exist""");
                     return;
                 }
 
-                var modelLocator = gameObject.GetComponent<ModelLocator>();
+                var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
 
                 if (!modelLocator)
                 {
@@ -231,7 +231,7 @@ namespace KnucklesLoader
                 // The catalog keeps its own reference to the skins array, and Array.Resize makes a
                 // new array, so the catalog entry must be pointed at the resized one or the new
                 // skin stays invisible to it.
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(gameObject)] = skinController.skins;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
             }
             catch (FieldException ex)
             {
