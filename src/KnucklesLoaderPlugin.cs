@@ -88,7 +88,7 @@ namespace KnucklesLoader
 
         private static void BodyCatalogInit()
         {
-            MethodInfo methodInfo = typeof(SkinDef).GetMethod(
+            MethodInfo awakeMethod = typeof(SkinDef).GetMethod(
                 "Awake",
                 BindingFlags.Instance | BindingFlags.NonPublic
             );
@@ -96,13 +96,13 @@ namespace KnucklesLoader
             // SkinDef.Awake is swapped for a no-op only while the skin is created, so that
             // ScriptableObject.CreateInstance does not run it on a SkinDef whose fields are still
             // empty.
-            HookEndpointManager.Add(methodInfo, (Action<Action<SkinDef>, SkinDef>)Nothing);
+            HookEndpointManager.Add(awakeMethod, (Action<Action<SkinDef>, SkinDef>)Nothing);
 
             AddLoaderBodyKnucklesSkinDefSkin();
 
             // The no-op has to be removed again, or Awake would stay suppressed for every SkinDef
             // created later in the game.
-            HookEndpointManager.Remove(methodInfo, (Action<Action<SkinDef>, SkinDef>)Nothing);
+            HookEndpointManager.Remove(awakeMethod, (Action<Action<SkinDef>, SkinDef>)Nothing);
         }
 
         private static void AddLoaderBodyKnucklesSkinDefSkin()
