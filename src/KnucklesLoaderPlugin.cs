@@ -24,7 +24,7 @@ namespace KnucklesLoader
         internal static KnucklesLoaderPlugin Instance { get; private set; }
 
         /// <summary>
-        /// This is null until Start has run, so logging before that does nothing.
+        /// This is null until Start has run.
         /// </summary>
         internal static ManualLogSource InstanceLogger => Instance?.Logger;
 
